@@ -2,6 +2,21 @@ using System.Collections.Immutable;
 
 namespace PvfLib;
 
+/// <summary>可选成长宠物的成长声明。</summary>
+public sealed record CreatureSelectiveGrowth
+{
+    public int? UsingExperienceItem { get; init; }
+    public int? ItemA { get; init; }
+    public int? ItemB { get; init; }
+    public int? SpeciesA { get; init; }
+    public int? SpeciesB { get; init; }
+    public int? SelectLevel { get; init; }
+    public int? GoalLevel { get; init; }
+    public int? ExperienceItem { get; init; }
+    public int? ExperienceSpecies { get; init; }
+    public int? ExperienceValue { get; init; }
+}
+
 public sealed record CreatureFile
 {
     public int? MaximumLevel { get; init; }

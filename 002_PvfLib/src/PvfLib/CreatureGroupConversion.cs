@@ -18,7 +18,7 @@ public sealed record CreatureGroupFile(
         IReadOnlyList<PvfToken> tokens,
         Func<int, string> resolve)
     {
-        var document = new PvfTokenDocument(tokens, resolve, requireSeparators: false);
+        var document = new PvfTokenDocument(tokens, resolve);
         var groups = ImmutableArray.CreateBuilder<CreatureGrowthGroup>();
         foreach (var group in document.Sections)
         {

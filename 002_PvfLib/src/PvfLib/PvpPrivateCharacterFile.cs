@@ -3,6 +3,10 @@ using System.Globalization;
 
 namespace PvfLib;
 
+public sealed record PvpPrivateEquipmentDeclaration(string Slot, int TemplateId, int RawFlag);
+
+public sealed record PvpPrivateCharacterDeclaration(int GrowthType, ImmutableArray<PvpPrivateEquipmentDeclaration> Equipment, int? RecreatePenaltyPeriod);
+
 public static class PvpPrivateCharacterFile
 {
     public static ImmutableArray<PvpPrivateCharacterDeclaration> Parse(IReadOnlyList<PvfToken> tokens, Func<int, string> resolve)

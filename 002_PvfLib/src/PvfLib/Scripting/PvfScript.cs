@@ -9,7 +9,7 @@ internal sealed class PvfTokenFields
     private readonly Dictionary<string, (int Start, int Length)> fields = new(StringComparer.Ordinal);
     private readonly List<string> unsupported = [];
 
-    internal PvfTokenFields(PvfToken[] tokens, Func<int, string> resolve, ReadOnlySpan<string> tags)
+    internal PvfTokenFields(PvfToken[] tokens, Func<int, string> resolve, params ReadOnlySpan<string> tags)
     {
         this.tokens = tokens;
         for (var index = 0; index < tokens.Length; index++)
@@ -40,4 +40,24 @@ internal sealed class PvfTokenFields
 
     internal void Unsupported(string name) => unsupported.Add(name);
     internal IReadOnlyList<string> UnsupportedFields => unsupported.Distinct(StringComparer.Ordinal).ToArray().AsReadOnly();
+}
+
+/// <summary>读取同一类型 token 组成的字段值；类型或数量不符时记为不支持的字段。</summary>
+internal static class PvfFieldValues
+{
+    internal static PvfToken[]? Read(PvfTokenFields fields, string tag, byte type)
+    {
+        if (!fields.TryGet(tag, out var values)) return null;
+        if (values.ToArray() is var array && array.All(value => value.Type == type)) return array;
+        fields.Unsupported(tag);
+        return null;
+    }
+
+    internal static PvfToken? Single(PvfTokenFields fields, string tag, byte type)
+    {
+        var values = Read(fields, tag, type);
+        if (values is null or [_]) return values?[0];
+        fields.Unsupported(tag);
+        return null;
+    }
 }

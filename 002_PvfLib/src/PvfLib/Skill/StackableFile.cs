@@ -5,6 +5,9 @@ using System.Runtime.CompilerServices;
 
 namespace PvfLib;
 
+/// <summary>动作参数保留的原始类型。</summary>
+public enum ActionArgumentType { Integer, Float, String }
+
 /// <summary>动作声明的单个类型化参数。</summary>
 public readonly record struct StackableActionArgument(ActionArgumentType Type, int Value, string? Text = null);
 
@@ -31,6 +34,24 @@ public sealed partial record StackableActionDeclaration
         if (declarations.Length == 0) { return null; }
         if (declarations is [{ Children.Length: 0 } declaration] && ReadValues(declaration.Values.AsSpan(), resolve) is { } result) { return result; }
         throw new InvalidDataException("动作声明必须唯一且以字符串标签开头");
+    }
+
+    /// <summary>首个值为字符串标签；其后的整数、浮点数与字符串参数保留原类型，其他 token 返回空值。</summary>
+    internal static StackableActionDeclaration? ReadValues(ReadOnlySpan<PvfToken> values, Func<int, string> resolve)
+    {
+        if (values is not [{ Type: PvfTokenType.String } label, .. var rest]) { return null; }
+        var arguments = ImmutableArray.CreateBuilder<StackableActionArgument>(rest.Length);
+        foreach (var value in rest)
+        {
+            switch (value.Type)
+            {
+                case PvfTokenType.Integer: arguments.Add(new(ActionArgumentType.Integer, value.Value)); break;
+                case PvfTokenType.Float: arguments.Add(new(ActionArgumentType.Float, value.Value)); break;
+                case PvfTokenType.String: arguments.Add(new(ActionArgumentType.String, value.Value, resolve(value.Value))); break;
+                default: return null;
+            }
+        }
+        return new(resolve(label.Value), arguments.MoveToImmutable());
     }
 
     /// <summary>只读取顶层 <c>action type</c> 的父级值；文本子项不会改变父级语义。</summary>

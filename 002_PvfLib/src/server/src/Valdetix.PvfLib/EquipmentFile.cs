@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using PvfLib.Scripting;
 
 namespace PvfLib;
 
@@ -19,6 +20,25 @@ public sealed record EquipmentFile(
     EquipmentTypeDeclaration? DeclaredEquipmentType,
     IReadOnlyList<string> UnsupportedFields)
 {
+    private static readonly string[] Tags = ["minimum level", "durability", "weight", "price", "value", "required skill", "usable job", "equipment type"];
+
+    /// <summary>按标签读取装备模板的声明；缺失、重复或无法读取的字段记入 UnsupportedFields。</summary>
+    public static EquipmentFile Parse(int templateId, string path, PvfToken[] tokens, Func<int, string> resolve)
+    {
+        var fields = new PvfTokenFields(tokens, resolve, Tags);
+        EquipmentTypeDeclaration? type = null;
+        if (fields.TryGet("equipment type", out var values))
+        {
+            if (values is [{ Type: PvfTokenType.String } label, { Type: PvfTokenType.Integer } parameter]) type = new(resolve(label.Value), parameter.Value);
+            else fields.Unsupported("equipment type");
+        }
+        var minimum = Integer("minimum level"); var durability = Integer("durability"); var weight = Integer("weight"); var price = Integer("price"); var sell = Integer("value"); var skill = Integer("required skill");
+        var jobs = PvfFieldValues.Read(fields, "usable job", PvfTokenType.String)?.Select(value => resolve(value.Value)).ToArray() ?? [];
+        return new(templateId, path, minimum, durability, weight, price, sell, skill, jobs, type, fields.UnsupportedFields);
+
+        int? Integer(string tag) => PvfFieldValues.Single(fields, tag, PvfTokenType.Integer)?.Value;
+    }
+
     /// <summary>读取装备模板及其导入脚本。</summary>
     public static PvfDocument? ReadScript(Func<string, string?> readText, string path)
     {
