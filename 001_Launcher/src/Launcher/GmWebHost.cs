@@ -90,7 +90,7 @@ internal sealed class GmWebHost : IAsyncDisposable
                     source != Url && source != Url.Replace("127.0.0.1", "localhost", StringComparison.Ordinal))
             { await ReplyAsync(stream, 403, new { ok = false, error = "网页只接受本机访问" }, deadline.Token); return; }
             if (request.Method == "GET" && request.Path.Split('?')[0] == "/") await SendAsync(stream, 200, Page, "text/html; charset=utf-8", deadline.Token);
-            else if (request.Method == "GET" && request.Path.Split('?')[0] == "/api/meta") await ReplyAsync(stream, 200, new { ok = true, gmPort, udpPort = "10000", webPort = (listener.LocalEndpoint as IPEndPoint)?.Port ?? 0 }, deadline.Token);
+            else if (request.Method == "GET" && request.Path.Split('?')[0] == "/api/meta") await ReplyAsync(stream, 200, new { ok = true, gmPort, account = "10000", webPort = (listener.LocalEndpoint as IPEndPoint)?.Port ?? 0 }, deadline.Token);
             else if (request.Method == "POST" && request.Path.Split('?')[0] == "/api/command") await CommandAsync(stream, request.Body, deadline.Token);
             else await ReplyAsync(stream, 404, new { ok = false, error = "未知页面" }, deadline.Token);
         }

@@ -281,7 +281,7 @@ internal static class GmWebTests
                 {
                     using TcpClient client = await gm.AcceptTcpClientAsync(stop.Token);
                     NetworkStream stream = client.GetStream();
-                    using var reader = new StreamReader(stream, Encoding.UTF8, true, -1, true);
+                    using var reader = new StreamReader(stream, Encoding.UTF8, true, 1024, true);
                     string? line = await reader.ReadLineAsync(stop.Token);
                     if (line is null)
                     {

@@ -1,0 +1,89 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using ServerLauncher;
+
+namespace S5A9Server.Tests;
+
+public sealed class LauncherTests : IDisposable
+{
+    private readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "s5a9-" + Guid.NewGuid().ToString("N"))).FullName;
+    private readonly List<string> logs = [];
+
+    public void Dispose() => Directory.Delete(root, true);
+
+    [Fact]
+    public Task GmSelfTestPasses() => GmWebTests.RunAsync();
+
+    [Fact]
+    public void CommandLineAnswersHelpAndRefusesOtherArguments()
+    {
+        Assert.Equal(0, Run("--help"));
+        Assert.Equal(2, Run("--port"));
+
+        static int Run(string argument)
+        {
+            using var process = Process.Start(new ProcessStartInfo(typeof(Program).Assembly.Location, argument) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+            process.StandardOutput.ReadToEnd();
+            Assert.True(process.WaitForExit(30000));
+            return process.ExitCode;
+        }
+    }
+
+    [Fact]
+    public async Task ServerProcessStartsServesGmAndStops()
+    {
+        Directory.CreateDirectory(Path.Combine(root, "Data", "Pvf"));
+        File.WriteAllText(Path.Combine(root, "Data", "Pvf", "Script.pvf"), "pvf");
+        var options = new LaunchSettings("127.0.0.1", FreePort(), FreePort(), "Data/Pvf/Script.pvf", "Save") { GmEnabled = true, GmPort = FreePort(), GmWebPort = FreePort() };
+        var server = new ServerProcess(root, logs.Add);
+        try
+        {
+            var ready = await server.StartAsync(options, CancellationToken.None);
+            Assert.Equal((options.ChannelPort, options.GamePort, options.GmPort, "127.0.0.1"), (ready.ChannelPort, ready.GamePort, ready.GmPort, ready.AdvertisedAddress));
+            Assert.Equal((Path.Combine(root, "Data", "Pvf", "Script.pvf"), Path.Combine(root, "Save")), (ready.PvfPath, ready.DataDirectory));
+            Assert.True(Directory.Exists(ready.DataDirectory));
+            using var http = new HttpClient();
+            using var response = await http.PostAsync($"http://127.0.0.1:{options.GmWebPort}/api/command", new StringContent("{\"line\":\"account 10000 list\"}", Encoding.UTF8, "application/json"));
+            var reply = await response.Content.ReadAsStringAsync();
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("account 10000 list", reply);
+            Assert.False(server.HasExited);
+        }
+        finally { await server.DisposeAsync(); }
+        Assert.True(server.HasExited);
+        Assert.Contains(File.ReadAllLines(Path.Combine(root, "Logs", "server.log")), line => line.StartsWith("READY ", StringComparison.Ordinal));
+        Assert.Contains(logs, line => line.StartsWith("READY ", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task ServerProcessFailsOnMissingPvfAndInvalidSettings()
+    {
+        var missing = new LaunchSettings("127.0.0.1", FreePort(), FreePort(), "none.pvf", "Data");
+        var server = new ServerProcess(root, logs.Add);
+        var error = await Assert.ThrowsAsync<IOException>(() => server.StartAsync(missing, CancellationToken.None));
+        Assert.Contains("none.pvf", error.Message);
+        Assert.True(server.HasExited);
+        await server.DisposeAsync();
+
+        Directory.Delete(Path.Combine(root, "Logs"), true);
+        foreach (var invalid in new[] { missing with { ServerIp = "0.0.0.0" }, missing with { GamePort = missing.ChannelPort }, missing with { PvfPath = " " } })
+        {
+            var refused = new ServerProcess(root, logs.Add);
+            await Assert.ThrowsAsync<InvalidDataException>(() => refused.StartAsync(invalid, CancellationToken.None));
+            await refused.DisposeAsync();
+        }
+        Assert.False(Directory.Exists(Path.Combine(root, "Logs")));
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
