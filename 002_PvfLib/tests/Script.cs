@@ -7,10 +7,16 @@ namespace PvfLib.Tests;
 internal sealed class Script
 {
     private readonly List<string> strings = [];
+    private readonly Func<string, int>? intern;
 
     public PvfToken[] Tokens { get; }
 
-    public Script(string text) => Tokens = [.. Regex.Matches(text, @"`[^`]*`|\[[^\]]*\]|\S+").Select(match => Token(match.Value))];
+    /// <param name="intern">Gives each string its id in an archive's string pool; by default the script keeps its own table.</param>
+    public Script(string text, Func<string, int>? intern = null)
+    {
+        this.intern = intern;
+        Tokens = [.. Regex.Matches(text, @"`[^`]*`|\[[^\]]*\]|\S+").Select(match => Token(match.Value))];
+    }
 
     public string Resolve(int value) => strings[value];
 
@@ -24,6 +30,7 @@ internal sealed class Script
 
     private int Add(string value)
     {
+        if (intern is not null) return intern(value);
         strings.Add(value);
         return strings.Count - 1;
     }
