@@ -2,6 +2,7 @@
 # Builds both parts and runs every test: PvfLib with dotnet test, the launcher (net48) with xunit's console runner under Mono.
 set -euo pipefail
 cd "$(dirname "$0")"
+dotnet build 002_PvfLib/example
 dotnet test 002_PvfLib/tests
 dotnet build 001_Launcher/tests
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
