@@ -59,14 +59,20 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
-    public async Task ServerProcessFailsOnMissingPvfAndInvalidSettings()
+    public async Task ServerProcessFailsOnMissingPvfCancelAndInvalidSettings()
     {
         var missing = new LaunchSettings("127.0.0.1", FreePort(), FreePort(), "none.pvf", "Data");
         var server = new ServerProcess(root, logs.Add);
         var error = await Assert.ThrowsAsync<IOException>(() => server.StartAsync(missing, CancellationToken.None));
         Assert.Contains("none.pvf", error.Message);
-        Assert.True(server.HasExited);
+        Assert.True(SpinWait.SpinUntil(() => server.HasExited, 10000));
         await server.DisposeAsync();
+
+        File.WriteAllText(Path.Combine(root, "a.pvf"), "pvf");
+        var cancelled = new ServerProcess(root, logs.Add);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled.StartAsync(missing with { PvfPath = "a.pvf" }, new CancellationToken(true)));
+        Assert.True(SpinWait.SpinUntil(() => cancelled.HasExited, 10000));
+        await cancelled.DisposeAsync();
 
         Directory.Delete(Path.Combine(root, "Logs"), true);
         foreach (var invalid in new[] { missing with { ServerIp = "0.0.0.0" }, missing with { GamePort = missing.ChannelPort }, missing with { PvfPath = " " } })
