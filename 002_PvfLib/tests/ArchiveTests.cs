@@ -80,7 +80,8 @@ public class ArchiveTests
     public void CachesKeepWithinTheirBudgets()
     {
         var bytes = Sample().Build(false);
-        var chunk = PvfArchive.OpenBytes(bytes).ReadRaw("stackable/skin.stk").Length + Encoding.Unicode.GetByteCount("说明 text");
+        int chunk;
+        using (var probe = PvfArchive.OpenBytes(bytes)) chunk = probe.ReadRaw("stackable/skin.stk").Length + Encoding.Unicode.GetByteCount("说明 text");
         using (var archive = PvfArchive.OpenBytes(bytes, new() { ChunkCacheBytes = 0, TextCacheBytes = 0 }))
         {
             archive.ReadText("stackable/skin.stk");
