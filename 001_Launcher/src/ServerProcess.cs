@@ -11,6 +11,7 @@ internal sealed class ServerProcess : IAsyncDisposable
     private readonly string root;
     private readonly Action<string> log;
     private readonly TaskCompletionSource<ReadyInfo> ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly object logGate = new();
     private Process? process;
     private Task pumps = Task.CompletedTask;
     private StreamWriter? logFile;
@@ -79,7 +80,7 @@ internal sealed class ServerProcess : IAsyncDisposable
                 catch (JsonException) { ready.TrySetException(new IOException("游戏服务的就绪信息无效：" + line)); }
             }
             log(line);
-            lock (ready) logFile?.WriteLine(line);
+            lock (logGate) logFile?.WriteLine(line);
         }
     }
 
@@ -106,6 +107,6 @@ internal sealed class ServerProcess : IAsyncDisposable
             process.Dispose();
         }
         exited = true;
-        lock (ready) { logFile?.Dispose(); logFile = null; }
+        lock (logGate) { logFile?.Dispose(); logFile = null; }
     }
 }
