@@ -56,6 +56,27 @@ internal static class NetFrameworkCompat
             }
         }
     }
+
+    extension(NetworkStream stream)
+    {
+        /// <summary>.NET Framework looks at the token only when a read starts: a cancel closes the stream and ends the waiting read in <see cref="OperationCanceledException"/>.</summary>
+        public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken token) =>
+            new(UntilCancelledAsync(stream, () => ((Stream)stream).ReadAsync(buffer, token).AsTask(), token));
+
+        public ValueTask ReadExactlyAsync(Memory<byte> buffer, CancellationToken token) =>
+            new(UntilCancelledAsync(stream, async () => { await ((Stream)stream).ReadExactlyAsync(buffer, token); return 0; }, token));
+    }
+
+    private static async Task<T> UntilCancelledAsync<T>(NetworkStream stream, Func<Task<T>> read, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        using (token.Register(stream.Close))
+        {
+            try { T result = await read(); token.ThrowIfCancellationRequested(); return result; }
+            catch (Exception error) when (token.IsCancellationRequested && error is IOException or SocketException or ObjectDisposedException)
+            { throw new OperationCanceledException(token); }
+        }
+    }
 }
 
 namespace System.Runtime.CompilerServices

@@ -84,6 +84,27 @@ public sealed class LauncherTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(root, "Logs")));
     }
 
+    [Fact]
+    public async Task GmWebHostEndsWaitingReadsWhenCancelled()
+    {
+        var gm = new TcpListener(IPAddress.Loopback, 0);
+        gm.Start();
+        var web = new GmWebHost(((IPEndPoint)gm.LocalEndpoint).Port, FreePort(), logs.Add);
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(9) };
+        var clock = Stopwatch.StartNew();
+        using (var response = await http.PostAsync(web.Url + "/api/command", new StringContent("{\"line\":\"list\"}")))
+            Assert.Equal(HttpStatusCode.BadGateway, response.StatusCode);
+        Assert.InRange(clock.Elapsed, TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(9));
+        gm.Stop();
+
+        using var half = new TcpClient();
+        await half.ConnectAsync(IPAddress.Loopback, new Uri(web.Url).Port);
+        await half.GetStream().WriteAsync("GET / HT"u8.ToArray(), 0, 8);
+        (await http.GetAsync(web.Url + "/api/meta")).Dispose();
+        var closing = web.DisposeAsync().AsTask();
+        Assert.Same(closing, await Task.WhenAny(closing, Task.Delay(3000)));
+    }
+
     private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
