@@ -65,6 +65,7 @@ internal static class Program
                 FileMode.OpenOrCreate,
                 FileAccess.ReadWrite,
                 FileShare.None);
+            single_instance.Lock(0, 1);
             Application.Run(new LauncherForm(base_dir));
             return 0;
         }
