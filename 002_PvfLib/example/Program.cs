@@ -19,7 +19,7 @@ try
         Console.WriteLine($"{file.Path}\ttype {file.DataType}\t{file.Size} bytes");
     return 0;
 }
-catch (IOException error)
+catch (Exception error) when (error is IOException or InvalidDataException)
 {
     Console.Error.WriteLine(error.Message);
     return 1;
