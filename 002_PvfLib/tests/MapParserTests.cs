@@ -124,7 +124,7 @@ public class MapParserTests
     [Fact]
     public void CharacterEquipmentReadsDefaultTables()
     {
-        Assert.Equal([100, -1, 200, 300], Parse("[equipment index] `defaultEquipment` 100 -1 [key value index] `defaultEquipment` 0 1 200 3 300 [equipment index] `other` 5", CharacterEquipmentFile.ReadDefaultEquipment).ToArray());
+        Assert.Equal([100, -1, 0, 200, 0, 300], Parse("[equipment index] `defaultEquipment` 100 -1 [key value index] `defaultEquipment` 0 3 300 1 200 [equipment index] `other` 5", CharacterEquipmentFile.ReadDefaultEquipment).ToArray());
         Assert.Throws<InvalidDataException>(() => Parse("[key value index] `defaultEquipment` 0 1 200 1 300", CharacterEquipmentFile.ReadDefaultEquipment));
         Assert.Throws<InvalidDataException>(() => Parse("[equipment index] `defaultEquipment` -2", CharacterEquipmentFile.ReadDefaultEquipment));
     }

@@ -25,11 +25,15 @@ public static class CharacterEquipmentFile {
                         throw new InvalidDataException("默认装扮键值声明缺少缺省值或索引配对");
                     }
                     var indexes = new HashSet<int>();
+                    var start = defaults.Count;
                     for (int i = 2; i < values.Length; i += 2) {
                         if (values[i].Value < 0 || !indexes.Add(values[i].Value)) {
                             throw new InvalidDataException("默认装扮键值索引重复或非法");
                         }
-                        defaults.Add(values[i + 1].Value);
+                        while (defaults.Count <= start + values[i].Value) {
+                            defaults.Add(values[1].Value);
+                        }
+                        defaults[start + values[i].Value] = values[i + 1].Value;
                     }
                 }
             }
