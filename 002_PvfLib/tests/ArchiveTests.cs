@@ -56,7 +56,7 @@ public class ArchiveTests
         using var archive = PvfArchive.OpenBytes(Sample().Build(true));
         var tokens = archive.ReadTokens("stackable/skin.stk");
         Assert.Equal([3, 0, 3, 6, 3, 3, 2], tokens.Select(token => (int)token.Type));
-        Assert.Equal(["[stack limit]", "[usable job]", "`[all]`"], new[] { tokens[0], tokens[2], tokens[3] }.Select(token => token.Type == 6 ? $"`{archive.ResolveString(token.Value)}`" : archive.ResolveString(token.Value)));
+        Assert.Equal(["[stack limit]", "[usable job]", "`[all]`"], new[] { tokens[0], tokens[2], tokens[3] }.Select(token => token.Type == PvfTokenType.String ? $"`{archive.ResolveString(token.Value)}`" : archive.ResolveString(token.Value)));
         Assert.Equal("", archive.ResolveString(-1));
         Assert.Throws<InvalidDataException>(() => archive.ReadTokens("etc/readme.txt"));
         Assert.Throws<InvalidDataException>(() => archive.ReadTokens("stackable/none.stk"));

@@ -23,7 +23,7 @@ internal sealed class Script
     private PvfToken Token(string word) => word switch
     {
         ['`', .. var quoted, '`'] => new(PvfTokenType.String, Add(quoted)),
-        ['[', .., ']'] => new(PvfTokenType.Enum, Add(word)),
+        ['[', .., ']'] => new(PvfTokenType.Tag, Add(word)),
         _ when int.TryParse(word, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) => new(PvfTokenType.Integer, value),
         _ => new(PvfTokenType.Float, BitConverter.SingleToInt32Bits(float.Parse(word, CultureInfo.InvariantCulture))),
     };

@@ -11,20 +11,20 @@ public static class AmplificationFiles {
 
     public static ImmutableArray<float> Numbers(PvfTokenSection section) {
         Require(section.Children.IsEmpty
-            && section.Values.All(token => token.Type is 0 or 2));
+            && section.Values.All(token => token.Type is PvfTokenType.Integer or PvfTokenType.Float));
         return section.Values.Select(token =>
-            token.Type == 2 ? BitConverter.Int32BitsToSingle(token.Value) : token.Value).ToImmutableArray();
+            token.Type == PvfTokenType.Float ? BitConverter.Int32BitsToSingle(token.Value) : token.Value).ToImmutableArray();
     }
 
     public static ImmutableArray<AmplificationUpgradeRow> UpgradeRows(PvfTokenSection section) {
         Require(section.Children.IsEmpty
             && section.Values.Length > 1
-            && section.Values[0].Type == 6
+            && section.Values[0].Type == PvfTokenType.String
             && (section.Values.Length - 1) % 24 == 0);
         var rows = ImmutableArray.CreateBuilder<AmplificationUpgradeRow>();
         for (int at = 1; at < section.Values.Length; at += 24) {
             Require(section.Values.Skip(at).Take(24)
-                .All(token => token.Type is 0 or 2));
+                .All(token => token.Type is PvfTokenType.Integer or PvfTokenType.Float));
             rows.Add(new AmplificationUpgradeRow(
                 Integer(section.Values[at + 8]), Integer(section.Values[at + 10]),
                 Integer(section.Values[at + 11]), Integer(section.Values[at + 14]),
@@ -36,7 +36,7 @@ public static class AmplificationFiles {
     public static ImmutableArray<LuckyUpgradeRow> LuckyRows(PvfTokenSection section) {
         Require(section.Children.IsEmpty
             && section.Values.Length > 1
-            && section.Values[0].Type == 6
+            && section.Values[0].Type == PvfTokenType.String
             && (section.Values.Length - 1) % 4 == 0);
         var rows = ImmutableArray.CreateBuilder<LuckyUpgradeRow>();
         for (int at = 1; at < section.Values.Length; at += 4) {
@@ -52,7 +52,7 @@ public static class AmplificationFiles {
         Require(section.Children.IsEmpty && section.Values.Length % 3 == 0);
         var rows = ImmutableArray.CreateBuilder<AmplificationOptionRow>();
         for (int at = 0; at < section.Values.Length; at += 3) {
-            Require(section.Values[at].Type == 6);
+            Require(section.Values[at].Type == PvfTokenType.String);
             rows.Add(new AmplificationOptionRow(
                 resolve(section.Values[at].Value), Integer(section.Values[at + 1]),
                 Integer(section.Values[at + 2])));
@@ -67,7 +67,7 @@ public static class AmplificationFiles {
         var rows = ImmutableArray.CreateBuilder<AmplificationMaterialRow>();
         for (int at = 0; at < section.Values.Length; at += width) {
             if (withOption) {
-                Require(section.Values[at].Type == 6);
+                Require(section.Values[at].Type == PvfTokenType.String);
             }
             int offset = at + (withOption ? 1 : 0);
             rows.Add(new AmplificationMaterialRow(
@@ -83,11 +83,11 @@ public static class AmplificationFiles {
         Require(section.Children.IsEmpty && section.Values.Length % 2 == 0);
         var rows = ImmutableArray.CreateBuilder<AmplificationNamedNumber>();
         for (int at = 0; at < section.Values.Length; at += 2) {
-            Require(section.Values[at].Type == 6
-                && section.Values[at + 1].Type is 0 or 2);
+            Require(section.Values[at].Type == PvfTokenType.String
+                && section.Values[at + 1].Type is PvfTokenType.Integer or PvfTokenType.Float);
             var value = section.Values[at + 1];
             rows.Add(new AmplificationNamedNumber(resolve(
-                section.Values[at].Value), value.Type == 2
+                section.Values[at].Value), value.Type == PvfTokenType.Float
                     ? BitConverter.Int32BitsToSingle(value.Value) : value.Value));
         }
         return rows.ToImmutable();
@@ -109,7 +109,7 @@ public static class AmplificationFiles {
     }
 
     private static int Integer(PvfToken value) {
-        Require(value.Type == 0);
+        Require(value.Type == PvfTokenType.Integer);
         return value.Value;
     }
 

@@ -10,11 +10,11 @@ public static class CharacterEquipmentFile {
         foreach (var section in new PvfTokenDocument(tokens, resolve).Sections) {
             if (section.Name is "equipment index" or "key value index"
                 && section.Values.Length != 0
-                && section.Values[0].Type == 6
+                && section.Values[0].Type == PvfTokenType.String
                 && resolve(section.Values[0].Value) == "defaultEquipment") {
                 if (section.Children.Length != 0
                     || section.Values.Skip(1).Any(
-                        token => token.Type != 0 || token.Value < -1)) {
+                        token => token.Type != PvfTokenType.Integer || token.Value < -1)) {
                     throw new InvalidDataException("默认装扮装备声明不是整数表");
                 }
                 var values = section.Values;

@@ -58,7 +58,7 @@ public sealed record CreatureFile
                 ? ImmutableArray<string>.Empty
                 : slots.Values.Select(value =>
                 {
-                    if (value.Type is not (6 or 9))
+                    if (value.Type is not (PvfTokenType.String or 9))
                     {
                         throw new InvalidDataException("CRE宠物装备槽不是字符串");
                     }
@@ -98,7 +98,7 @@ public sealed record CreatureFile
         {
             return null;
         }
-        if (section.Values is not [{ Type: 0 } value])
+        if (section.Values is not [{ Type: PvfTokenType.Integer } value])
         {
             throw new InvalidDataException("CRE字段不是单个整数: " + name);
         }
@@ -112,7 +112,7 @@ public sealed record CreatureFile
             ? ImmutableArray<int>.Empty
             : section.Values.Select(value =>
             {
-                if (value.Type != 0)
+                if (value.Type != PvfTokenType.Integer)
                 {
                     throw new InvalidDataException("CRE字段不是整数数组: " + name);
                 }

@@ -22,14 +22,14 @@ public sealed record CreatureGroupFile(
         var groups = ImmutableArray.CreateBuilder<CreatureGrowthGroup>();
         foreach (var group in document.Sections)
         {
-            if (group.Name != "creature growth group" || group.Values is not [{ Type: 0 } id])
+            if (group.Name != "creature growth group" || group.Values is not [{ Type: PvfTokenType.Integer } id])
             {
                 throw new InvalidDataException("宠物转换组必须声明单个整数编号");
             }
             var conversions = ImmutableArray.CreateBuilder<CreatureGroupConversion>();
             foreach (var child in group.Children)
             {
-                if (child.Name != "convert type" || child.Values is not [{ Type: 0 } type, { Type: 0 } item])
+                if (child.Name != "convert type" || child.Values is not [{ Type: PvfTokenType.Integer } type, { Type: PvfTokenType.Integer } item])
                 {
                     throw new InvalidDataException("宠物转换类型必须声明类型和道具编号");
                 }
@@ -37,7 +37,7 @@ public sealed record CreatureGroupFile(
                 foreach (var convert in child.Children)
                 {
                     if (convert.Name != "convert info" || !convert.Children.IsEmpty ||
-                        convert.Values.Any(value => value.Type != 0))
+                        convert.Values.Any(value => value.Type != PvfTokenType.Integer))
                     {
                         throw new InvalidDataException("宠物转换行必须为完整整数数组");
                     }

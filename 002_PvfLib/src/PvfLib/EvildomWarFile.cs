@@ -11,7 +11,7 @@ public sealed record EvildomWarFile(ImmutableArray<int> Dungeons, ImmutableArray
         if (!document.Diagnostics.IsEmpty) throw new InvalidDataException("魔界大战资源块未闭合");
         return new(RequiredMany("dungeon list"), RequiredMany("party member count"), RequiredMany("waiting area"), RequiredOne("limit time"), RequiredOne("incount dungeon index"), RequiredOne("limit daily enter count"), RequiredOne("limit weekly enter count"), RequiredOne("need fatigue"));
 
-        ImmutableArray<int> RequiredMany(string name) { var sec=document.Sections.Where(row => row.Name==name).ToArray();if(sec is not [var row]||row.Children.Length>0||row.Values.Any(t=>t.Type!=PvfValueType.Integer))throw new InvalidDataException($"魔界大战字段缺失、重复或包含非整数: {name}");return row.Values.Select(t=>t.Value).ToImmutableArray(); }
+        ImmutableArray<int> RequiredMany(string name) { var sec=document.Sections.Where(row => row.Name==name).ToArray();if(sec is not [var row]||row.Children.Length>0||row.Values.Any(t=>t.Type!=PvfTokenType.Integer))throw new InvalidDataException($"魔界大战字段缺失、重复或包含非整数: {name}");return row.Values.Select(t=>t.Value).ToImmutableArray(); }
         int RequiredOne(string name){var v=RequiredMany(name);return v is [var x]?x:throw new InvalidDataException($"魔界大战单值字段宽度无效: {name}");}
     }
 }

@@ -22,16 +22,16 @@ public sealed record ExpertRecipeFile(
         var kind = sub?.Values is [{ Type: PvfTokenType.String } text] ? resolve(text.Value) : null;
         var header = document.Diagnostics.IsEmpty && sub?.IsBlock == true
             && Find("int data")?.IsBlock == true && Find("need skill")?.IsBlock == true
-            && type?.Values is [{ Type: PvfTokenType.String } marker, { Type: PvfTokenType.Number, Value: 0 }]
-            && resolve(marker.Value) == "[recipe]" && Find("int data")?.Values is [{ Type: PvfTokenType.Number, Value: 2 }]
-            && ((kind == "[enchant]" && Find("sub type")?.Values is [{ Type: PvfTokenType.Number, Value: 1 }])
-                || (kind == "[craftmanship]" && Find("sub type")?.Values is [{ Type: PvfTokenType.Number, Value: 0 }]));
+            && type?.Values is [{ Type: PvfTokenType.String } marker, { Type: PvfTokenType.Integer, Value: 0 }]
+            && resolve(marker.Value) == "[recipe]" && Find("int data")?.Values is [{ Type: PvfTokenType.Integer, Value: 2 }]
+            && ((kind == "[enchant]" && Find("sub type")?.Values is [{ Type: PvfTokenType.Integer, Value: 1 }])
+                || (kind == "[craftmanship]" && Find("sub type")?.Values is [{ Type: PvfTokenType.Integer, Value: 0 }]));
         var entries = ImmutableArray.CreateBuilder<ItemRecipeEntry>();
         var need = Find("need skill");
         if (need is not null && need.Values.Length > 0 && need.Values.Length % 2 == 0) {
             for (var i = 0; i < need.Values.Length; i += 2) {
                 var item = need.Values[i]; var amount = need.Values[i + 1];
-                if (item.Type != PvfTokenType.Number || amount.Type != PvfTokenType.Number
+                if (item.Type != PvfTokenType.Integer || amount.Type != PvfTokenType.Integer
                     || item.Value is < 1 or > ushort.MaxValue || amount.Value is < 1 or > byte.MaxValue)
                     header = false;
                 entries.Add(new(item.Value, amount.Value));

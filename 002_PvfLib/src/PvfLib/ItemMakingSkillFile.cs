@@ -34,7 +34,7 @@ public sealed record ItemMakingSkillFile(
         int[] Values(string name, int width) {
             var fields = document.Sections.Where(section => section.Name == name).ToArray();
             if (fields is not [{ Children.Length: 0, Values.IsEmpty: false } field]
-                || field.Values.Length % width != 0 || field.Values.Any(value => value.Type != PvfTokenType.Number))
+                || field.Values.Length % width != 0 || field.Values.Any(value => value.Type != PvfTokenType.Integer))
                 throw new InvalidDataException($"制作熟练度字段不完整：{name}");
             return field.Values.Select(value => value.Value).ToArray();
         }

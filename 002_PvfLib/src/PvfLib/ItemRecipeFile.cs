@@ -32,14 +32,14 @@ public sealed record ItemRecipeFile(
 
         int type = -1;
         PvfTokenSection? stackable = Section("stackable type");
-        if (stackable is not null && stackable.Values is [{ Type: PvfTokenType.Id } item, { Type: PvfTokenType.Integer } typeValue] && resolve(item.Value) == "[recipe]")
+        if (stackable is not null && stackable.Values is [{ Type: PvfTokenType.String } item, { Type: PvfTokenType.Integer } typeValue] && resolve(item.Value) == "[recipe]")
             type = typeValue.Value;
         else errors.Add("非完整[recipe]声明");
 
         string? maintainAbility = null;
         if (Section("maintain ability") is PvfTokenSection ability)
         {
-            if (ability.Values is [{ Type: PvfTokenType.Id } value])
+            if (ability.Values is [{ Type: PvfTokenType.String } value])
                 maintainAbility = resolve(value.Value);
             else errors.Add("配方属性保留声明无效");
         }
@@ -63,7 +63,7 @@ public sealed record ItemRecipeFile(
         int level = 0;
         if (Section("minimum itemmaking level") is PvfTokenSection minimum)
         {
-            if (minimum.Values is [{ Type: PvfTokenType.Id } kind, { Type: PvfTokenType.Integer } value])
+            if (minimum.Values is [{ Type: PvfTokenType.String } kind, { Type: PvfTokenType.Integer } value])
             { making = resolve(kind.Value); level = value.Value; }
             else errors.Add("制作熟练度声明无效");
         }

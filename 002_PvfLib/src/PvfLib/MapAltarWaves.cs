@@ -16,7 +16,7 @@ public static class MapAltarWaves
         int[] openCounts = new int[4], closeCounts = new int[4];
         foreach (var token in tokens)
         {
-            if (token.Type == 3)
+            if (token.Type == PvfTokenType.Tag)
             {
                 int index = resolve(token.Value).ToLowerInvariant() switch
                 {
@@ -52,7 +52,7 @@ public static class MapAltarWaves
         }
         var monsterCells = Rows(names[expectedOffset]);
         var rawPhases = Rows(names[expectedOffset+1]);
-        if (monsterCells.Length == 0 || monsterCells.Length % 10 != 0 || monsterCells.Any(token=>token.Type != 0))
+        if (monsterCells.Length == 0 || monsterCells.Length % 10 != 0 || monsterCells.Any(token=>token.Type != PvfTokenType.Integer))
             throw new InvalidDataException("祭坛怪物行必须为完整十整数");
         var monsters = ImmutableArray.CreateBuilder<PvfAltarMonster>(monsterCells.Length/10);
         for (int offset=0; offset<monsterCells.Length; offset+=10)
@@ -62,15 +62,15 @@ public static class MapAltarWaves
         var phases = ImmutableArray.CreateBuilder<PvfAltarPhase>(rawPhases.Length/width);
         for(int offset=0;offset<rawPhases.Length;offset+=width)
         {
-            for (int col=0;col<6;col++) if ((col == 3 ? rawPhases[offset+col].Type is not (0 or 2) : rawPhases[offset+col].Type != 0)) throw new InvalidDataException("祭坛阶段字段类型错误");
-            float coordinate = rawPhases[offset+3].Type == 2
+            for (int col=0;col<6;col++) if ((col == 3 ? rawPhases[offset+col].Type is not (PvfTokenType.Integer or PvfTokenType.Float) : rawPhases[offset+col].Type != PvfTokenType.Integer)) throw new InvalidDataException("祭坛阶段字段类型错误");
+            float coordinate = rawPhases[offset+3].Type == PvfTokenType.Float
                 ? BitConverter.Int32BitsToSingle(rawPhases[offset+3].Value)
                 : rawPhases[offset+3].Value;
             if (!float.IsFinite(coordinate) || rawPhases[offset+1].Value<0 || rawPhases[offset+1].Value>=monsters.Count) throw new InvalidDataException("祭坛阶段浮点数或怪物索引无效");
             byte hell = 0;
             if (ultimate)
             {
-                var difficulty = rawPhases[offset+6].Type==6 ? resolve(rawPhases[offset+6].Value) : null;
+                var difficulty = rawPhases[offset+6].Type==PvfTokenType.String ? resolve(rawPhases[offset+6].Value) : null;
                 if (difficulty == null || difficulty.Length!=1 || difficulty[0] is < 'A' or > 'E') throw new InvalidDataException("极限祭坛难度标签必须为A至E");
                 hell = (byte)(difficulty[0]-'A'+1);
             }

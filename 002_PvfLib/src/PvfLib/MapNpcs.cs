@@ -15,7 +15,7 @@ public static class MapNpcs
         int opens = 0, closes = 0;
         foreach (var token in tokens)
         {
-            if (token.Type != 3) continue;
+            if (token.Type != PvfTokenType.Tag) continue;
             var label = resolve(token.Value);
             if (label.Equals("[NPC]", StringComparison.OrdinalIgnoreCase)) opens++;
             if (label.Equals("[/NPC]", StringComparison.OrdinalIgnoreCase)) closes++;
@@ -30,9 +30,9 @@ public static class MapNpcs
         var builder = ImmutableArray.CreateBuilder<PvfMapNpc>();
         for(int i=0;i<values.Length;i+=5)
         {
-            if (values[i].Type != 0 || values[i+1].Type != 6
-                || values[i+2].Type != 0 || values[i+3].Type != 0
-                || values[i+4].Type != 0)
+            if (values[i].Type != PvfTokenType.Integer || values[i+1].Type != PvfTokenType.String
+                || values[i+2].Type != PvfTokenType.Integer || values[i+3].Type != PvfTokenType.Integer
+                || values[i+4].Type != PvfTokenType.Integer)
                 throw new InvalidDataException("地图 NPC 行不是完整的编号、方向和三坐标");
             builder.Add(new PvfMapNpc(values[i].Value,resolve(values[i+1].Value),values[i+2].Value,values[i+3].Value,values[i+4].Value));
         }

@@ -18,7 +18,7 @@ public static class MapSpecialObjects
         {
             if (tokens.Count - i < count) throw new InvalidDataException("特殊对象整数行被截断");
             var result = ImmutableArray.CreateBuilder<int>(count);
-            for(int k=0;k<count;k++) { if (tokens[i].Type != 0) throw new InvalidDataException("特殊对象整数行的token类型无效"); result.Add(tokens[i++].Value); }
+            for(int k=0;k<count;k++) { if (tokens[i].Type != PvfTokenType.Integer) throw new InvalidDataException("特殊对象整数行的token类型无效"); result.Add(tokens[i++].Value); }
             return result.MoveToImmutable();
         }
         while (i < tokens.Count)
@@ -28,14 +28,14 @@ public static class MapSpecialObjects
             var children = ImmutableArray.CreateBuilder<PvfMapSpecialChild>();
             for(int child=0;child<values[4];child++)
             {
-                if (i >= tokens.Count || tokens[i].Type != 6) throw new InvalidDataException("特殊对象子类型不是字符串");
+                if (i >= tokens.Count || tokens[i].Type != PvfTokenType.String) throw new InvalidDataException("特殊对象子类型不是字符串");
                 string kind = resolve(tokens[i++].Value);
                 ImmutableArray<int> childValues;
                 if (kind == "[hellparty]")
                 {
                     var subvalues = ImmutableArray.CreateBuilder<int>();
-                    while (i < tokens.Count && tokens[i].Type == 0) subvalues.Add(tokens[i++].Value);
-                    if (subvalues.Count % 3 != 0 || i >= tokens.Count || tokens[i++].Type != 6 || resolve(tokens[i-1].Value) != "[/hellparty]") throw new InvalidDataException("特殊hellparty子块不成三元组或缺少闭合标签");
+                    while (i < tokens.Count && tokens[i].Type == PvfTokenType.Integer) subvalues.Add(tokens[i++].Value);
+                    if (subvalues.Count % 3 != 0 || i >= tokens.Count || tokens[i++].Type != PvfTokenType.String || resolve(tokens[i-1].Value) != "[/hellparty]") throw new InvalidDataException("特殊hellparty子块不成三元组或缺少闭合标签");
                     childValues = subvalues.ToImmutable();
                 }
                 else childValues = Integers(5);

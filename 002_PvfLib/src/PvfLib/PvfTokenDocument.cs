@@ -13,7 +13,7 @@ public sealed class PvfTokenDocument
 	public PvfTokenDocument(IReadOnlyList<PvfToken> tokens, Func<int, string> resolve, IReadOnlyDictionary<string, string> blockEndAliases = null, bool preserveExtraEndTags = false)
 	{
 		ArgumentNullException.ThrowIfNull(tokens); ArgumentNullException.ThrowIfNull(resolve);
-		var blocks = tokens.Where(token => token.Type == 3)
+		var blocks = tokens.Where(token => token.Type == PvfTokenType.Tag)
 			.Select(token => resolve(token.Value)).Where(tag => tag.StartsWith("[/", StringComparison.Ordinal) && tag.EndsWith(']'))
 			.Select(tag => tag[2..^1].Trim().ToLowerInvariant()).ToHashSet(StringComparer.Ordinal);
 		var position = 0; var diagnostics = ImmutableArray.CreateBuilder<string>();
@@ -26,7 +26,7 @@ public sealed class PvfTokenDocument
 			var result = ImmutableArray.CreateBuilder<PvfTokenSection>();
 			while (position < tokens.Count)
 			{
-				if (tokens[position].Type != 3) throw new InvalidDataException("PVF声明存在无标签token");
+				if (tokens[position].Type != PvfTokenType.Tag) throw new InvalidDataException("PVF声明存在无标签token");
 				var tag = resolve(tokens[position++].Value);
 				if (tag.Length < 3 || tag[0] != '[' || tag[^1] != ']') throw new InvalidDataException("PVF声明标签无效");
 				var name = tag[1..^1].Trim().ToLowerInvariant();
@@ -46,7 +46,7 @@ public sealed class PvfTokenDocument
 					continue;
 				}
 				var start = position;
-				while (position < tokens.Count && tokens[position].Type != 3) position++;
+				while (position < tokens.Count && tokens[position].Type != PvfTokenType.Tag) position++;
 				var values = tokens.Skip(start).Take(position - start).ToImmutableArray();
 				var blockEnd = blocks.Contains(name) || blockEndAliases?.ContainsKey(name) == true ? name : null;
 				var child = blockEnd != null ? parse(blockEnd, depth + 1) : [];

@@ -27,7 +27,7 @@ public static class PvpPrivateCharacterFile
         }
         for (var at = 0; at < tokens.Count; at++)
         {
-            if (tokens[at].Type != PvfLexer.InstructionType)
+            if (tokens[at].Type != PvfTokenType.Tag)
                 continue;
             var instruction = resolve(tokens[at].Value);
             if (instruction.StartsWith("[growtype ", StringComparison.Ordinal) && instruction.EndsWith(']') &&
@@ -43,10 +43,10 @@ public static class PvpPrivateCharacterFile
                 if (growthType == 0 || declared) throw new InvalidDataException("决斗创建装备缺少分支或重复声明");
                 declared = true;
                 // 三元组必须直接仍留在指令列表内；反注释或脚本漂移都不能被跳过成“空装备”
-                for (at++; at < tokens.Count && tokens[at].Type != PvfLexer.InstructionType; at += 3)
+                for (at++; at < tokens.Count && tokens[at].Type != PvfTokenType.Tag; at += 3)
                 {
-                    if (at + 2 >= tokens.Count || tokens[at].Type != PvfLexer.QuoteType ||
-                        tokens[at + 1].Type != PvfLexer.NumberType || tokens[at + 1].Value <= 0 || tokens[at + 2].Type != PvfLexer.NumberType)
+                    if (at + 2 >= tokens.Count || tokens[at].Type != PvfTokenType.String ||
+                        tokens[at + 1].Type != PvfTokenType.Integer || tokens[at + 1].Value <= 0 || tokens[at + 2].Type != PvfTokenType.Integer)
                         throw new InvalidDataException("决斗创建装备必须为部位、模板、原始标记三元组");
                     var id = resolve(tokens[at].Value);
                     if (id.Length < 3 || id[0] != '[' || id[^1] != ']') throw new InvalidDataException("决斗创建装备部位格式非法");
@@ -59,7 +59,7 @@ public static class PvpPrivateCharacterFile
             if (instruction == "[pvp private recreate penaly period]")
             {
                 if (growthType == 0 || penalty is not null || at + 1 >= tokens.Count ||
-                    tokens[at + 1].Type != PvfLexer.NumberType || tokens[at + 1].Value < 0 || (at + 2 < tokens.Count && tokens[at + 2].Type != PvfLexer.InstructionType))
+                    tokens[at + 1].Type != PvfTokenType.Integer || tokens[at + 1].Value < 0 || (at + 2 < tokens.Count && tokens[at + 2].Type != PvfTokenType.Tag))
                     throw new InvalidDataException("决斗角色重建惩罚必须为单个非负整数");
                 penalty = tokens[++at].Value;
             }

@@ -32,14 +32,14 @@ public static class RandomOptionFiles
         var at = 0;
         int Integer()
         {
-            Require(at < values.Length && values[at].Type == PvfLexer.NumberType);
+            Require(at < values.Length && values[at].Type == PvfTokenType.Integer);
             return values[at++].Value;
         }
         while (at < values.Length)
         {
             var rarity = Integer();
             var itemType = Integer();
-            Require(at < values.Length && values[at].Type == PvfLexer.QuoteType);
+            Require(at < values.Length && values[at].Type == PvfTokenType.String);
             var part = resolve(values[at++].Value);
             var optionType = Integer();
             var count = Integer();
@@ -71,14 +71,14 @@ public static class RandomOptionFiles
 
     public static ImmutableArray<RandomOptionValueRatio> ValueRatios(PvfTokenSection section)
     {
-        static float Number(PvfToken token) => token.Type == PvfLexer.FloatType ? BitConverter.Int32BitsToSingle(token.Value) : token.Value;
+        static float Number(PvfToken token) => token.Type == PvfTokenType.Float ? BitConverter.Int32BitsToSingle(token.Value) : token.Value;
         Require(section.Children.IsEmpty && section.Values.Length % 3 == 0);
         var values = section.Values;
         var result = ImmutableArray.CreateBuilder<RandomOptionValueRatio>();
         for (var at = 0; at < values.Length; at += 3)
         {
-            Require((values[at].Type is PvfLexer.NumberType or PvfLexer.FloatType) &&
-                (values[at + 1].Type is PvfLexer.NumberType or PvfLexer.FloatType) && values[at + 2].Type == PvfLexer.NumberType);
+            Require((values[at].Type is PvfTokenType.Integer or PvfTokenType.Float) &&
+                (values[at + 1].Type is PvfTokenType.Integer or PvfTokenType.Float) && values[at + 2].Type == PvfTokenType.Integer);
             result.Add(new RandomOptionValueRatio(Number(values[at]), Number(values[at + 1]), values[at + 2].Value));
         }
         return result.ToImmutable();
@@ -86,7 +86,7 @@ public static class RandomOptionFiles
 
     private static int[] Integers(PvfTokenSection section)
     {
-        Require(section.Children.IsEmpty && section.Values.All(token => token.Type == PvfLexer.NumberType));
+        Require(section.Children.IsEmpty && section.Values.All(token => token.Type == PvfTokenType.Integer));
         return section.Values.Select(token => token.Value).ToArray();
     }
 

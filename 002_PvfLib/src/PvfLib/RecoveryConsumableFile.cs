@@ -44,7 +44,7 @@ public sealed record RecoveryConsumableFile(
         int? exp = ExpBonus(document, "exp bonus rate", errors);
         int? questExp = ExpBonus(document, "quest exp bonus rate", errors);
         var dungeons = document.Sections.Where(section => section.Name == "limit dungeon").SelectMany(section => section.Values)
-            .Where(token => token.Type == PvfTokenType.Int).Select(token => token.Value).ToImmutableArray();
+            .Where(token => token.Type == PvfTokenType.Integer).Select(token => token.Value).ToImmutableArray();
         return new RecoveryConsumableFile(id, path, StackableFile.Parse(id, path, tokens, resolve), cool, coolGroup,
             hp, mp, document.Sections.Select(section => section.Name).ToImmutableArray(), errors.ToImmutableArray()) {
             SubType = sub,
@@ -65,7 +65,7 @@ public sealed record RecoveryConsumableFile(
         if (sections.Length == 1 && sections[0] is { Children.Length: 0, Values.Length: 1 } section
             && section.Values[0] is { } token) {
             var multiplier = token.Type == PvfTokenType.Float ? BitConverter.Int32BitsToSingle(token.Value)
-                : token.Type == PvfTokenType.Int ? token.Value : float.NaN;
+                : token.Type == PvfTokenType.Integer ? token.Value : float.NaN;
             if (float.IsFinite(multiplier) && multiplier > 0 && multiplier <= 10)
                 return checked((int)Math.Round(multiplier * 1000, MidpointRounding.AwayFromZero));
         }
@@ -78,9 +78,9 @@ public sealed record RecoveryConsumableFile(
         var sections = document.Sections.Where(section => section.Name == "stat change duration").ToArray();
         if (sections.Length == 0) return null;
         if (sections.Length == 1 && sections[0] is { Children.Length: 0, Values.Length: 2 or 3 } section
-            && section.Values[0] is { Type: PvfTokenType.Int, Value: > 0 }
-            && section.Values[1] is { Type: PvfTokenType.StringOffset }
-            && (section.Values.Length == 2 || section.Values[2].Type == PvfTokenType.Int))
+            && section.Values[0] is { Type: PvfTokenType.Integer, Value: > 0 }
+            && section.Values[1] is { Type: PvfTokenType.String }
+            && (section.Values.Length == 2 || section.Values[2].Type == PvfTokenType.Integer))
             return new StatChangeDurationDeclaration(section.Values[0].Value, resolve(section.Values[1].Value),
                 section.Values.Length == 3 ? section.Values[2].Value : null);
         errors.Add("持续效果时间声明不完整");
@@ -91,7 +91,7 @@ public sealed record RecoveryConsumableFile(
         if (sections.Length == 0) return null;
         if (sections.Length == 1 && sections[0] is { Children.Length: 0 } maintenance
             && maintenance.Values.Length == count
-            && maintenance.Values.All(token => token.Type == PvfTokenType.Int && token.Value is 0 or 1)) {
+            && maintenance.Values.All(token => token.Type == PvfTokenType.Integer && token.Value is 0 or 1)) {
             byte value = 0;
             for (var index = 0; index < count; index++)
                 value |= checked((byte)(maintenance.Values[index].Value << index));
@@ -103,7 +103,7 @@ public sealed record RecoveryConsumableFile(
     static int? Integer(string name, PvfTokenDocument document, List<string> errors) {
         var sections = document.Sections.Where(section => section.Name == name).ToArray();
         if (sections.Length == 0) return null;
-        if (sections is { Length: 1 } && sections[0] is { Children.Length: 0, Values.Length: 1 } && sections[0].Values[0].Type == PvfTokenType.Int)
+        if (sections is { Length: 1 } && sections[0] is { Children.Length: 0, Values.Length: 1 } && sections[0].Values[0].Type == PvfTokenType.Integer)
             return sections[0].Values[0].Value;
         errors.Add("恢复物品整数声明不完整：" + name);
         return null;
@@ -113,9 +113,9 @@ public sealed record RecoveryConsumableFile(
         if (sections.Length == 0) return null;
         if (sections is { Length: 1 }
             && sections[0] is { Children.Length: 0, Values.Length: 4 }
-            && sections[0].Values[0].Type == PvfTokenType.StringOffset
-            && sections[0].Values[1].Type == PvfTokenType.Int && sections[0].Values[2].Type == PvfTokenType.Int
-            && sections[0].Values[3].Type == PvfTokenType.StringOffset) {
+            && sections[0].Values[0].Type == PvfTokenType.String
+            && sections[0].Values[1].Type == PvfTokenType.Integer && sections[0].Values[2].Type == PvfTokenType.Integer
+            && sections[0].Values[3].Type == PvfTokenType.String) {
             var values = sections[0].Values;
             return new(resolve(values[0].Value), values[1].Value, values[2].Value, resolve(values[3].Value));
         }

@@ -15,7 +15,7 @@ public sealed record RuneOptionDeclaration(string Camp,int Grade); public sealed
 { public static RuneFile Parse(int templateId,string path,PvfToken[] tokens,Func<int,string> resolve)
  { var document=TalismanItemFields.Read(tokens,resolve); TalismanItemFields.Section(document,"stackable type"); TalismanItemFields.Section(document,"usable job");
   var skill=TalismanItemFields.Integer(document,"rune skillindex"); var option=TalismanItemFields.Section(document,"rune option"); RuneOptionDeclaration? declaration=null;
-  if(option!=null){if(option.Children.Length!=0||option.Values.Length!=2||option.Values[0].Type!=PvfTokenType.Quoted||option.Values[1].Type!=PvfTokenType.Integer||string.IsNullOrWhiteSpace(resolve(option.Values[0].Value)))throw new InvalidDataException("符文rune option必须为阵营字符串及品级整数"); declaration=new RuneOptionDeclaration(resolve(option.Values[0].Value),option.Values[1].Value);}
+  if(option!=null){if(option.Children.Length!=0||option.Values.Length!=2||option.Values[0].Type!=PvfTokenType.String||option.Values[1].Type!=PvfTokenType.Integer||string.IsNullOrWhiteSpace(resolve(option.Values[0].Value)))throw new InvalidDataException("符文rune option必须为阵营字符串及品级整数"); declaration=new RuneOptionDeclaration(resolve(option.Values[0].Value),option.Values[1].Value);}
   TalismanItemFields.Integers(document,"usable first growtype"); return new RuneFile(StackableFile.Parse(templateId,path,tokens,resolve),skill,declaration); }
 }
 internal static class TalismanItemFields

@@ -38,13 +38,13 @@ categories.Add(new TitleBookCategory(name,count,rows.ToImmutable()));
 }
 else if(section.Name=="section")
 {
-Require(values.Length==1&&values[0].Type==6); string category=resolve(values[0].Value);string lockMessage="";int index=-1;
+Require(values.Length==1&&values[0].Type==PvfTokenType.String); string category=resolve(values[0].Value);string lockMessage="";int index=-1;
 foreach(var property in section.Children)
 {
 if(property.Name=="section name"){index++;lockMessage="";}
 else if(property.Name=="lock message")
 {
-var propertyValues=property.Values; Require(propertyValues.Length==1&&propertyValues[0].Type==6);
+var propertyValues=property.Values; Require(propertyValues.Length==1&&propertyValues[0].Type==PvfTokenType.String);
 lockMessage=resolve(propertyValues[0].Value);
 }
 else if(property.Name=="reward type")
@@ -54,12 +54,12 @@ foreach(var reward in property.Children)
 {
 if(reward.Name=="give emotion")
 {
-var rewardValues=reward.Values;Require(rewardValues.Length==1&&rewardValues[0].Type==0&&rewardValues[0].Value>0);
+var rewardValues=reward.Values;Require(rewardValues.Length==1&&rewardValues[0].Type==PvfTokenType.Integer&&rewardValues[0].Value>0);
 emotion=rewardValues[0].Value;continue;
 }
 if(reward.Name=="send postal"){
 var rewardValues=reward.Values;
-Require(rewardValues.Length is 4 or 5&&rewardValues[0].Type==0&&rewardValues[0].Value>0&&rewardValues[1].Type==0&&rewardValues[1].Value>0&&rewardValues.Skip(2).All(token=>token.Type==6));
+Require(rewardValues.Length is 4 or 5&&rewardValues[0].Type==PvfTokenType.Integer&&rewardValues[0].Value>0&&rewardValues[1].Type==PvfTokenType.Integer&&rewardValues[1].Value>0&&rewardValues.Skip(2).All(token=>token.Type==PvfTokenType.String));
 item=rewardValues[0].Value;count=rewardValues[1].Value;
 sender=resolve(rewardValues[2].Value);message=resolve(rewardValues[3].Value);
 continue;}
@@ -70,7 +70,7 @@ sections.Add(new TitleBookSection(category,index,lockMessage,emotion,item,count,
 }
 else if(section.Name=="adjust list"||section.Name=="adjust jelba list")
 {
-Require(values.Length%3==0&&values.All(token=>token.Type==0&&token.Value>0));
+Require(values.Length%3==0&&values.All(token=>token.Type==PvfTokenType.Integer&&token.Value>0));
 for(int index=0;index<values.Length;index+=3)adjustments.Add(new TitleBookAdjustment(values[index].Value,values[index+1].Value,values[index+2].Value));
 }
 else if(section.Name=="default reward")Require(values.Length==0&&section.Children.Length==0);
@@ -80,12 +80,12 @@ return new(categories.ToImmutable(),sections.ToImmutable(),adjustments.ToImmutab
 }
 static int Int(ImmutableArray<PvfToken> values,ref int position)
 {
-Require(position<values.Length&&values[position].Type==0);
+Require(position<values.Length&&values[position].Type==PvfTokenType.Integer);
 return values[position++].Value;
 }
 static string Name(Func<int,string> resolve,ImmutableArray<PvfToken> values,ref int position)
 {
-Require(position<values.Length&&values[position].Type==6);
+Require(position<values.Length&&values[position].Type==PvfTokenType.String);
 return resolve(values[position++].Value);
 }
 static void Require(bool valid)

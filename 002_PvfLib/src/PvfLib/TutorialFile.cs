@@ -18,6 +18,6 @@ public static class TutorialFile {
         return result.ToImmutable();
     }
     static PvfTokenSection Field(PvfTokenSection parent,string name){ var match=parent.Children.Where(row=>row.Name==name).ToArray(); if(match.Length!=1) throw new InvalidDataException("训练字段缺失或重复: "+name); return match[0]; }
-    static int[] Integers(PvfTokenSection field,int count){ if(field.Children.Length!=0||field.Values.Length!=count||field.Values.Any(token=>token.Type!=PvfTokenType.Number)) throw new InvalidDataException("训练字段整数数量或类型无效: "+field.Name); return field.Values.Select(token=>token.Value).ToArray(); }
+    static int[] Integers(PvfTokenSection field,int count){ if(field.Children.Length!=0||field.Values.Length!=count||field.Values.Any(token=>token.Type!=PvfTokenType.Integer)) throw new InvalidDataException("训练字段整数数量或类型无效: "+field.Name); return field.Values.Select(token=>token.Value).ToArray(); }
 }
 public sealed record PvfTutorialAction(ImmutableArray<int> Cinematics,ImmutableArray<int> DestroySelectedMonsters);

@@ -32,13 +32,13 @@ public static class TutorialSceneFile
        case "behavior":behavior=true;++index;break;
        case "/behavior":behavior=false;break;
        case "monster":if(trigger)monster=true;break;
-       case "is index":if(!(trigger&&monster))continue;for(int i=tokenIndex+1;i<tokens.Count && tokens[i].Type==PvfTokenType.Number;++i)monsters.Add(tokens[i].Value);break;
+       case "is index":if(!(trigger&&monster))continue;for(int i=tokenIndex+1;i<tokens.Count && tokens[i].Type==PvfTokenType.Integer;++i)monsters.Add(tokens[i].Value);break;
        case "do behavior":case "delay do behavior":if(trigger)targeted=true;break;
-       case "me":case "checkup object":if(trigger&&targeted&&tokenIndex+1<tokens.Count && tokens[tokenIndex+1].Type==PvfTokenType.Number)objects.Add(tokens[tokenIndex+1].Value);break;
+       case "me":case "checkup object":if(trigger&&targeted&&tokenIndex+1<tokens.Count && tokens[tokenIndex+1].Type==PvfTokenType.Integer)objects.Add(tokens[tokenIndex+1].Value);break;
        case "destroy":if(behavior)behaviors.Add(index);break;
        case "cinematic":if(behavior)
         {
-          if(tokenIndex+1>=tokens.Count || tokens[tokenIndex+1].Type!=PvfTokenType.Number || tokens[tokenIndex+1].Value<=0)throw new InvalidDataException("训练动作CINEMATIC索引无效");
+          if(tokenIndex+1>=tokens.Count || tokens[tokenIndex+1].Type!=PvfTokenType.Integer || tokens[tokenIndex+1].Value<=0)throw new InvalidDataException("训练动作CINEMATIC索引无效");
           cinematics.Add(tokens[tokenIndex+1].Value);
         }
         break;}
@@ -57,7 +57,7 @@ public static class TutorialSceneFile
       switch(Tag(tokens[tokenIndex],resolve))
       {case "map":
          if(scene)continue;
-         if(tokenIndex+1>=tokens.Count || tokens[tokenIndex+1].Type!=PvfTokenType.Number)throw new InvalidDataException("CMT地图身份无效");
+         if(tokenIndex+1>=tokens.Count || tokens[tokenIndex+1].Type!=PvfTokenType.Integer)throw new InvalidDataException("CMT地图身份无效");
          map=tokens[tokenIndex+1].Value;break;
        case "scene":scene=true;break;
        case "behavior":behavior=true;subject=false;subjects.Clear();actors.Clear();break;
@@ -70,11 +70,11 @@ public static class TutorialSceneFile
          actors.Push(new Actor(actors.Count==0 && !subject));break;
        case "type":
          if(actors.Count<=0)continue;
-         if(tokenIndex+1>=tokens.Count || tokens[++tokenIndex].Type!=PvfTokenType.Enum)throw new InvalidDataException("CMT演员TYPE枚举缺失");
+         if(tokenIndex+1>=tokens.Count || tokens[++tokenIndex].Type!=PvfTokenType.Tag)throw new InvalidDataException("CMT演员TYPE枚举缺失");
          var type=Tag(tokens[tokenIndex],resolve);actors.Peek().Monster=type=="monster";actors.Peek().Group=type=="group";break;
        case "index":
          if(actors.Count<=0 || actors.Peek().Index>=0)continue;
-         if(tokenIndex+1>=tokens.Count || tokens[tokenIndex+1].Type!=PvfTokenType.Number)throw new InvalidDataException("CMT演员索引无效");
+         if(tokenIndex+1>=tokens.Count || tokens[tokenIndex+1].Type!=PvfTokenType.Integer)throw new InvalidDataException("CMT演员索引无效");
          actors.Peek().Index=tokens[tokenIndex+1].Value;break;
        case "/actor":
          if(actors.Count<=0)continue;
@@ -86,7 +86,7 @@ public static class TutorialSceneFile
     if(actors.Count!=0 | behavior)throw new InvalidDataException("训练CMT行为或ACTOR未闭合");
     return new PvfTutorialCinematic(map,monsters.Order().ToImmutableArray(),destroyed.Order().ToImmutableArray());
   }
-  static string Tag(PvfToken token, Func<int, string> resolve) => token.Type!=PvfTokenType.Enum?"":resolve(token.Value).Trim('[',']').ToLowerInvariant();
+  static string Tag(PvfToken token, Func<int, string> resolve) => token.Type!=PvfTokenType.Tag?"":resolve(token.Value).Trim('[',']').ToLowerInvariant();
   sealed class Actor{public Actor(bool subject){Subject=subject;Index=-1;Members=new System.Collections.Generic.HashSet<int>();}public bool Subject{get;}public bool Monster{get;set;}public bool Group{get;set;}public int Index{get;set;}public System.Collections.Generic.HashSet<int> Members{get;}}
 }
 public sealed record EmancipateEntry(int ItemId, int Count, int Slot);
@@ -99,9 +99,9 @@ public sealed record UpgradeChronicleFile(int TemplateId, string ScriptPath, Sys
     var builder=System.Collections.Immutable.ImmutableArray.CreateBuilder<EmancipateGroup>();
     foreach(var section in document.Sections.Where(section=>section.Name=="emancipate group"))
     {
-      if(section.Values is not[{Type:PvfTokenType.Number} index]){diagnostics.Add("设计图配方组缺少序号");continue;}
+      if(section.Values is not[{Type:PvfTokenType.Integer} index]){diagnostics.Add("设计图配方组缺少序号");continue;}
       var input=section.Children.SingleOrDefault(child=>child.Name=="input item");var output=section.Children.SingleOrDefault(child=>child.Name=="output item");
-      if(input==null || output==null || input.Values.Any(token=>token.Type!=PvfTokenType.Number) || output.Values.Any(token=>token.Type!=PvfTokenType.Number) || input.Values.Length%3!=0 || output.Values.Length%2!=0){diagnostics.Add("设计图配方组的输入输出声明不完整");continue;}
+      if(input==null || output==null || input.Values.Any(token=>token.Type!=PvfTokenType.Integer) || output.Values.Any(token=>token.Type!=PvfTokenType.Integer) || input.Values.Length%3!=0 || output.Values.Length%2!=0){diagnostics.Add("设计图配方组的输入输出声明不完整");continue;}
       var inputs=System.Collections.Immutable.ImmutableArray.CreateBuilder<EmancipateEntry>();
       for(int i=0;i<input.Values.Length;i+=3)inputs.Add(new(input.Values[i].Value,input.Values[i+1].Value,input.Values[i+2].Value));
       var outputs=System.Collections.Immutable.ImmutableArray.CreateBuilder<EmancipateEntry>();

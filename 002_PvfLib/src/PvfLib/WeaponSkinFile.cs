@@ -21,17 +21,17 @@ public static class WeaponSkinFile
         var recipes = ImmutableArray.CreateBuilder<WeaponSkinRecipe>();
         foreach (var recipe in root.Children)
         {
-            if (recipe.Name != "recipe" || recipe.Values is not [{ Type: PvfTokenKind.Number, Value: > 0 } recipeId])
+            if (recipe.Name != "recipe" || recipe.Values is not [{ Type: PvfTokenType.Integer, Value: > 0 } recipeId])
                 throw new InvalidDataException("武器幻化配方编号无效");
             var results = recipe.Children.Where(child => child.Name == "enchanted result").ToArray();
-            if (results is not [{ Values: [{ Type: PvfTokenKind.Number, Value: > 0 } result], Children: [] }])
+            if (results is not [{ Values: [{ Type: PvfTokenType.Integer, Value: > 0 } result], Children: [] }])
                 throw new InvalidDataException("武器幻化产物声明无效");
             var materials = ImmutableArray.CreateBuilder<WeaponSkinMaterial>();
             foreach (var material in recipe.Children)
             {
                 if (material.Name == "enchanted result")
                     continue;
-                if (material.Name != "material" || material.Children.Length != 0 || material.Values is not [{ Type: PvfTokenKind.Number, Value: > 0 } id, { Type: PvfTokenKind.String } note, { Type: PvfTokenKind.Number, Value: > 0 } count] || resolve(note.Value) != "fixed")
+                if (material.Name != "material" || material.Children.Length != 0 || material.Values is not [{ Type: PvfTokenType.Integer, Value: > 0 } id, { Type: PvfTokenType.String } note, { Type: PvfTokenType.Integer, Value: > 0 } count] || resolve(note.Value) != "fixed")
                     throw new InvalidDataException("武器幻化材料不是固定物品和数量");
                 materials.Add(new WeaponSkinMaterial(id.Value, count.Value));
             }
@@ -57,7 +57,7 @@ public static class WeaponSkinFile
             var name = tokens[index + 2];
             var equipmentType = tokens[index + 3];
             var job = tokens[index + 4];
-            if (id.Type != PvfTokenKind.Number || id.Value <= 0 || level.Type != PvfTokenKind.Number || name.Type != PvfTokenKind.String || equipmentType.Type != PvfTokenKind.Number || job.Type != PvfTokenKind.Number || !seen.Add(id.Value))
+            if (id.Type != PvfTokenType.Integer || id.Value <= 0 || level.Type != PvfTokenType.Integer || name.Type != PvfTokenType.String || equipmentType.Type != PvfTokenType.Integer || job.Type != PvfTokenType.Integer || !seen.Add(id.Value))
                 throw new InvalidDataException("武器幻化目录字段无效或编号重复");
             items.Add(new WeaponSkinItem(id.Value, level.Value, resolve(name.Value), equipmentType.Value, job.Value));
         }

@@ -24,10 +24,10 @@ internal static class PvfTokenDecoder
 			var value = PvfCodec.I32(raw, index + 1);
 			switch (raw[index])
 			{
-				case 0: sb.Append(value.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(' '); break;
-				case 2: sb.Append(BitConverter.Int32BitsToSingle(value).ToString("F2", System.Globalization.CultureInfo.InvariantCulture)).Append(' '); break;
-				case 3: sb.Append('\n').Append(resolve(value)).Append('\n'); break;
-				case 6: sb.Append('`').Append(resolve(value)).Append("` "); break;
+				case PvfTokenType.Integer: sb.Append(value.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(' '); break;
+				case PvfTokenType.Float: sb.Append(BitConverter.Int32BitsToSingle(value).ToString("F2", System.Globalization.CultureInfo.InvariantCulture)).Append(' '); break;
+				case PvfTokenType.Tag: sb.Append('\n').Append(resolve(value)).Append('\n'); break;
+				case PvfTokenType.String: sb.Append('`').Append(resolve(value)).Append("` "); break;
 				case 5: sb.Append("\n{5=``}"); break;
 				case 7: sb.Append("\n{7=``}"); break;
 			}

@@ -14,13 +14,13 @@ internal sealed class PvfTokenFields
         this.tokens = tokens;
         for (var index = 0; index < tokens.Length; index++)
         {
-            if (tokens[index].Type != PvfToken.Identifier) continue;
+            if (tokens[index].Type != PvfTokenType.Tag) continue;
             var value = resolve(tokens[index].Value);
             if (value.Length < 2 || value[0] != '[' || value[^1] != ']') continue;
             var tag = value[1..^1];
             if (!tags.Contains(tag)) continue;
             var start = ++index;
-            while (index < tokens.Length && tokens[index].Type != PvfToken.Identifier) index++;
+            while (index < tokens.Length && tokens[index].Type != PvfTokenType.Tag) index++;
             if (!fields.TryAdd(tag, (start, index - start))) fields[tag] = (-1, 0);
             index--;
         }
