@@ -84,7 +84,7 @@ public sealed class PvfArchive : IDisposable
     {
         ArgumentNullException.ThrowIfNull(options);
         options.Validate();
-        if (bytes.Length is < 48 or > 536870912) throw new InvalidDataException("PVF 长度无效");
+        if (bytes.Length is < 48 or > PvfCodec.MaxBytes) throw new InvalidDataException("PVF 长度无效");
         return Create(new(bytes), options);
     }
 
@@ -97,7 +97,7 @@ public sealed class PvfArchive : IDisposable
     private PvfArchive(PvfSource source, PvfReadOptions options)
     {
         this.source = source;
-        if (source.Length is < 48L or > 536870912L) throw new InvalidDataException("PVF 文件长度无效或超过 512 MiB");
+        if (source.Length is < 48L or > PvfCodec.MaxBytes) throw new InvalidDataException("PVF 文件长度无效或超过 512 MiB");
         chunks = new(options.ChunkCacheBytes, static value => value.Length);
         texts = new(options.TextCacheBytes, static value => 24L + value.Length * 2L);
         byte[] header = source.Read(0, 48);

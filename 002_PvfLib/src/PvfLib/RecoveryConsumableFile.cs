@@ -10,20 +10,20 @@ public sealed record RecoveryConsumableFile(
     int? CoolGroup,
     RecoveryDeclaration? HpRecovery,
     RecoveryDeclaration? MpRecovery,
-    System.Collections.Immutable.ImmutableArray<string> DeclaredFields,
-    System.Collections.Immutable.ImmutableArray<string> Diagnostics) {
+    ImmutableArray<string> DeclaredFields,
+    ImmutableArray<string> Diagnostics) {
     public int? SubType { get; init; }
     public int? TotalUsableCount { get; init; }
-    public System.Collections.Immutable.ImmutableArray<string> StructureDiagnostics { get; init; } =
-        System.Collections.Immutable.ImmutableArray<string>.Empty;
+    public ImmutableArray<string> StructureDiagnostics { get; init; } =
+        ImmutableArray<string>.Empty;
     public int? ExpBonusPermille { get; init; }
     public int? QuestExpBonusPermille { get; init; }
     public int? ExpBonusMilliseconds { get; init; }
     public StatChangeDurationDeclaration? StatChangeDuration { get; init; }
     public byte? EffectMaintenance { get; init; }
     public byte? CooltimeMaintenance { get; init; }
-    public System.Collections.Immutable.ImmutableArray<int> LimitDungeons { get; init; } =
-        System.Collections.Immutable.ImmutableArray<int>.Empty;
+    public ImmutableArray<int> LimitDungeons { get; init; } =
+        ImmutableArray<int>.Empty;
     public static RecoveryConsumableFile Parse(int id, string path, PvfToken[] tokens, Func<int, string> resolve) {
         var document = new PvfTokenDocument(tokens, resolve);
         var structureDiagnostics = document.Diagnostics.ToList();

@@ -13,7 +13,7 @@ public sealed record RuneSystemFile(ImmutableArray<ImmutableArray<int>> Compound
         static ImmutableArray<ImmutableArray<int>> Matrix(string name, PvfTokenDocument document)
         {
             if (document.Sections.Any(section => TalismanItemFields.ContainsNested(section, name))) { throw new InvalidDataException("符文系统表不能嵌套: " + name); }
-            var rows = System.Collections.Immutable.ImmutableArray.CreateBuilder<ImmutableArray<int>>();
+            var rows = ImmutableArray.CreateBuilder<ImmutableArray<int>>();
             foreach (var section in document.Sections.Where(section => section.Name == name))
             {
                 if (section.Values.IsEmpty || !section.Children.IsEmpty || section.Values.Any(token => token.Type != PvfTokenType.Integer)) { throw new InvalidDataException("符文系统表必须为非空整数序列: " + name); }

@@ -1,10 +1,8 @@
 using System.Collections.Immutable;
-using System.Runtime.CompilerServices;
-using System.Text.RegularExpressions;
 
 namespace PvfLib;
 
-public sealed record PvfTutorialCinematic(int MapId, System.Collections.Immutable.ImmutableArray<int> MonsterActors, System.Collections.Immutable.ImmutableArray<int> DestroyTargets);
+public sealed record PvfTutorialCinematic(int MapId, ImmutableArray<int> MonsterActors, ImmutableArray<int> DestroyTargets);
 public static class TutorialSceneFile
 {
   public static string? BasicAction(IReadOnlyList<PvfToken> tokens, Func<int, string> resolve)
@@ -20,8 +18,8 @@ public static class TutorialSceneFile
   }
   public static PvfTutorialAction Action(IReadOnlyList<PvfToken> tokens, Func<int, string> resolve)
   {
-    var cinematics=new System.Collections.Generic.HashSet<int>();var behaviors=new System.Collections.Generic.HashSet<int>();var triggers=new System.Collections.Generic.List<(int[] Monsters,int[] Targets)>();
-    var monsters=new System.Collections.Generic.HashSet<int>();var objects=new System.Collections.Generic.HashSet<int>();
+    var cinematics=new HashSet<int>();var behaviors=new HashSet<int>();var triggers=new List<(int[] Monsters,int[] Targets)>();
+    var monsters=new HashSet<int>();var objects=new HashSet<int>();
     bool trigger=false,behavior=false,monster=false,targeted=false;int index=-1;
     for(int tokenIndex=0;tokenIndex<tokens.Count;tokenIndex++)
     {
@@ -43,15 +41,15 @@ public static class TutorialSceneFile
         }
         break;}
     }
-    return new PvfTutorialAction(cinematics.Order().ToImmutableArray(),triggers.Where(row=>row.Item2.Any(behaviors.Contains)).SelectMany(row=>row.Item1).Distinct().Order().ToImmutableArray());
+    return new PvfTutorialAction(cinematics.Order().ToImmutableArray(),triggers.Where(row=>row.Targets.Any(behaviors.Contains)).SelectMany(row=>row.Monsters).Distinct().Order().ToImmutableArray());
   }
   public static PvfTutorialCinematic Cinematic(IReadOnlyList<PvfToken> tokens, Func<int, string> resolve)
   {
     int map=0;bool scene=false,behavior=false,subject=false;
-    var actors=new System.Collections.Generic.Stack<Actor>();
-    var subjects=new System.Collections.Generic.HashSet<int>();
-    var monsters=new System.Collections.Generic.HashSet<int>();
-    var destroyed=new System.Collections.Generic.HashSet<int>();
+    var actors=new Stack<Actor>();
+    var subjects=new HashSet<int>();
+    var monsters=new HashSet<int>();
+    var destroyed=new HashSet<int>();
     for(int tokenIndex=0;tokenIndex<tokens.Count;tokenIndex++)
     {
       switch(Tag(tokens[tokenIndex],resolve))
@@ -87,27 +85,5 @@ public static class TutorialSceneFile
     return new PvfTutorialCinematic(map,monsters.Order().ToImmutableArray(),destroyed.Order().ToImmutableArray());
   }
   static string Tag(PvfToken token, Func<int, string> resolve) => token.Type!=PvfTokenType.Tag?"":resolve(token.Value).Trim('[',']').ToLowerInvariant();
-  sealed class Actor{public Actor(bool subject){Subject=subject;Index=-1;Members=new System.Collections.Generic.HashSet<int>();}public bool Subject{get;}public bool Monster{get;set;}public bool Group{get;set;}public int Index{get;set;}public System.Collections.Generic.HashSet<int> Members{get;}}
-}
-public sealed record EmancipateEntry(int ItemId, int Count, int Slot);
-public sealed record EmancipateGroup(int Index, System.Collections.Immutable.ImmutableArray<EmancipateEntry> Inputs, System.Collections.Immutable.ImmutableArray<EmancipateEntry> Outputs);
-public sealed record UpgradeChronicleFile(int TemplateId, string ScriptPath, System.Collections.Immutable.ImmutableArray<EmancipateGroup> Groups, System.Collections.Immutable.ImmutableArray<string> Diagnostics)
-{
-  public static UpgradeChronicleFile Parse(int id,string path,PvfToken[] tokens,Func<int,string> resolve)
-  {
-    var document=new PvfTokenDocument(tokens,resolve);var diagnostics=document.Diagnostics.ToList();
-    var builder=System.Collections.Immutable.ImmutableArray.CreateBuilder<EmancipateGroup>();
-    foreach(var section in document.Sections.Where(section=>section.Name=="emancipate group"))
-    {
-      if(section.Values is not[{Type:PvfTokenType.Integer} index]){diagnostics.Add("设计图配方组缺少序号");continue;}
-      var input=section.Children.SingleOrDefault(child=>child.Name=="input item");var output=section.Children.SingleOrDefault(child=>child.Name=="output item");
-      if(input==null || output==null || input.Values.Any(token=>token.Type!=PvfTokenType.Integer) || output.Values.Any(token=>token.Type!=PvfTokenType.Integer) || input.Values.Length%3!=0 || output.Values.Length%2!=0){diagnostics.Add("设计图配方组的输入输出声明不完整");continue;}
-      var inputs=System.Collections.Immutable.ImmutableArray.CreateBuilder<EmancipateEntry>();
-      for(int i=0;i<input.Values.Length;i+=3)inputs.Add(new(input.Values[i].Value,input.Values[i+1].Value,input.Values[i+2].Value));
-      var outputs=System.Collections.Immutable.ImmutableArray.CreateBuilder<EmancipateEntry>();
-      for(int i=0;i<output.Values.Length;i+=2)outputs.Add(new(output.Values[i].Value,output.Values[i+1].Value,0));
-      builder.Add(new(index.Value,inputs.ToImmutable(),outputs.ToImmutable()));
-    }
-    return new(id,path,builder.ToImmutable(),diagnostics.ToImmutableArray());
-  }
+  sealed class Actor{public Actor(bool subject){Subject=subject;Index=-1;Members=new HashSet<int>();}public bool Subject{get;}public bool Monster{get;set;}public bool Group{get;set;}public int Index{get;set;}public HashSet<int> Members{get;}}
 }
