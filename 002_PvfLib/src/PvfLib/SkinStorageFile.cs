@@ -1,9 +1,28 @@
 using System.Collections.Immutable;
+using System.Runtime.InteropServices;
+using PvfLib.Scripting;
 
 namespace PvfLib;
 
-public static partial class SkinStorageFile
+public sealed record SkinStorageAction(int SkinId, string Target, string ExpirationMode, int Days, string Date, ImmutableArray<string> Places)
 {
+    public ImmutableArray<int> SkinIds { get; init; } = ImmutableCollectionsMarshal.AsImmutableArray([SkinId]);
+}
+
+public static class SkinStorageFile
+{
+    public static string ReadType(PvfToken[] tokens, Func<int, string> resolve)
+    {
+        var fields = new PvfTokenFields(tokens, resolve, "type");
+        if (!fields.TryGet("type", out var values) || values.Length != 1 || values[0].Type != PvfTokenType.String) { throw new InvalidDataException("皮肤资源缺少唯一类型"); }
+        return resolve(values[0].Value);
+    }
+
+    public static SkinStorageAction ReadAction(int id, string path, PvfToken[] tokens, Func<int, string> resolve)
+    {
+        return ReadAction(StackableFile.Parse(id, path, tokens, resolve), tokens, resolve);
+    }
+
     /// <summary>由皮肤物品的动作声明读取皮肤编号、目标、期限方式、天数与日期，由动作可用场所读取场所。</summary>
     public static SkinStorageAction ReadAction(StackableFile stackable, PvfToken[] tokens, Func<int, string> resolve)
     {

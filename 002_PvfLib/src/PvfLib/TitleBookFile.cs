@@ -8,6 +8,8 @@ namespace PvfLib;
 
 public sealed record TitleBookSection(string Category, int Index, string LockMessage, int Emotion, int PostalItem, int PostalCount, string Sender, string Message);
 public readonly record struct TitleBookAdjustment(int QuestId, int ItemId, int AchievementId);
+public sealed record TitleBookRow(int Index, int Kind, int QuestId, ImmutableArray<int> Items);
+public sealed record TitleBookCategory(string Name, int Capacity, ImmutableArray<TitleBookRow> Rows);
 public sealed record TitleBookFile(ImmutableArray<TitleBookCategory> Categories, ImmutableArray<TitleBookSection> Sections, ImmutableArray<TitleBookAdjustment> Adjustments)
 {
 public static TitleBookFile Read(IReadOnlyList<PvfToken> tokens, Func<int,string> resolve)
