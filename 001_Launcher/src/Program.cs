@@ -23,7 +23,7 @@ internal static class Program
                 return 1;
             }
 
-        if (args.Length > 0 && args is ["--selftest-gm"])
+        if (args is ["--selftest-gm"])
         {
             try
             {
@@ -58,15 +58,15 @@ internal static class Program
         ApplicationConfiguration.Initialize();
         try
         {
-            var base_dir = AppContext.BaseDirectory;
-            Directory.CreateDirectory(Path.Combine(base_dir, "Data"));
-            using var single_instance = new FileStream(
-                Path.Combine(base_dir, "Data", "launcher.lock"),
+            var baseDirectory = AppContext.BaseDirectory;
+            Directory.CreateDirectory(Path.Combine(baseDirectory, "Data"));
+            using var singleInstance = new FileStream(
+                Path.Combine(baseDirectory, "Data", "launcher.lock"),
                 FileMode.OpenOrCreate,
                 FileAccess.ReadWrite,
                 FileShare.None);
-            single_instance.Lock(0, 1);
-            Application.Run(new LauncherForm(base_dir));
+            singleInstance.Lock(0, 1);
+            Application.Run(new LauncherForm(baseDirectory));
             return 0;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

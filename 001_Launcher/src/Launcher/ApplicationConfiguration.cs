@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 
-/// <summary>Generated-model compatible WinForms startup for this SDK setting.</summary>
+/// <summary>WinForms startup in the form that the SDK generates for newer .NET.</summary>
 internal static class ApplicationConfiguration
 {
     /// <summary>Applies WinForms defaults before the message loop starts.</summary>
