@@ -12,7 +12,7 @@ public enum ActionArgumentType { Integer, Float, String }
 public readonly record struct StackableActionArgument(ActionArgumentType Type, int Value, string? Text = null);
 
 /// <summary>保留声明原始类型的已验证标签动作。</summary>
-public sealed partial record StackableActionDeclaration
+public sealed record StackableActionDeclaration
 {
     public string Label { get; }
     public ImmutableArray<StackableActionArgument> Arguments { get; }

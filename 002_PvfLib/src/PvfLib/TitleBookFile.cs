@@ -32,7 +32,7 @@ if(trigger==-1) {rows.Add(new TitleBookRow(index,trigger,-1,ImmutableArray<int>.
 int type=Int(values,ref position),operandCount=Int(values,ref position);
 Require((type>0||type==-1)&&operandCount>0&&operandCount<=256&&operandCount<=values.Length-position);
 var operands=ImmutableArray.CreateBuilder<int>(operandCount);
-for(int index2=0;index2<operandCount;index2++){int operand=Int(values,ref position);Require(operand>0||operand==-1);operands.Add(operand);}
+for(int operandIndex=0;operandIndex<operandCount;operandIndex++){int operand=Int(values,ref position);Require(operand>0||operand==-1);operands.Add(operand);}
 rows.Add(new TitleBookRow(index,trigger,type,operands.MoveToImmutable()));
 }
 Require(rows.Count==count&&rows.Select(row=>row.Index).Distinct().Count()==count);
