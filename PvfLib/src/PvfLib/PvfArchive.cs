@@ -23,7 +23,7 @@ public sealed record PvfReadOptions
 }
 
 /// <summary>
-/// Provides validated random access to one PvF archive.
+/// Provides validated random access to one PVF archive.
 /// The default caches retain up to 64 MiB of inflated chunks and 16 MiB of decoded text.
 /// </summary>
 /// <remarks>Do not dispose an instance while it or an enumerator is still in use.</remarks>
@@ -57,13 +57,13 @@ public sealed class PvfArchive : IDisposable
         }
     }
 
-    /// <summary>Parses and indexes a PvF file using default read options.</summary>
+    /// <summary>Parses and indexes a PVF file using default read options.</summary>
     /// <exception cref="FileNotFoundException">The file does not exist.</exception>
     /// <exception cref="DirectoryNotFoundException">A component of the path does not exist.</exception>
     /// <exception cref="InvalidDataException">The file is invalid or exceeds 512 MiB.</exception>
     public static PvfArchive Open(string path) => Open(path, new());
 
-    /// <summary>Parses and indexes a PvF file using validated options.</summary>
+    /// <summary>Parses and indexes a PVF file using validated options.</summary>
     /// <param name="options">Finite byte limits for separate inflated-chunk and decoded-text caches.</param>
     /// <exception cref="FileNotFoundException">The file does not exist.</exception>
     /// <exception cref="DirectoryNotFoundException">A component of the path does not exist.</exception>
