@@ -18,9 +18,9 @@ public sealed record ExpertRecipeFile(
             return sections is [{ Children.Length: 0 } section] ? section : null;
         }
         var type = Find("stackable type");
-        var sub = Find("string data");
-        var kind = sub?.Values is [{ Type: PvfTokenType.String } text] ? resolve(text.Value) : null;
-        var header = document.Diagnostics.IsEmpty && sub?.IsBlock == true
+        var stringData = Find("string data");
+        var kind = stringData?.Values is [{ Type: PvfTokenType.String } text] ? resolve(text.Value) : null;
+        var supported = document.Diagnostics.IsEmpty && stringData?.IsBlock == true
             && Find("int data")?.IsBlock == true && Find("need skill")?.IsBlock == true
             && type?.Values is [{ Type: PvfTokenType.String } marker, { Type: PvfTokenType.Integer, Value: 0 }]
             && resolve(marker.Value) == "[recipe]" && Find("int data")?.Values is [{ Type: PvfTokenType.Integer, Value: 2 }]
@@ -33,10 +33,10 @@ public sealed record ExpertRecipeFile(
                 var item = need.Values[i]; var amount = need.Values[i + 1];
                 if (item.Type != PvfTokenType.Integer || amount.Type != PvfTokenType.Integer
                     || item.Value is < 1 or > ushort.MaxValue || amount.Value is < 1 or > byte.MaxValue)
-                    header = false;
+                    supported = false;
                 entries.Add(new(item.Value, amount.Value));
             }
-        } else header = false;
-        return new(id, header, kind!, entries.ToImmutable());
+        } else supported = false;
+        return new(id, supported, kind!, entries.ToImmutable());
     }
 }
