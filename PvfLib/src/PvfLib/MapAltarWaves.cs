@@ -63,10 +63,10 @@ public static class MapAltarWaves
         for(int offset=0;offset<rawPhases.Length;offset+=width)
         {
             for (int col=0;col<6;col++) if ((col == 3 ? rawPhases[offset+col].Type is not (PvfTokenType.Integer or PvfTokenType.Float) : rawPhases[offset+col].Type != PvfTokenType.Integer)) throw new InvalidDataException("祭坛阶段字段类型错误");
-            float coordinate = rawPhases[offset+3].Type == PvfTokenType.Float
+            float factor = rawPhases[offset+3].Type == PvfTokenType.Float
                 ? BitConverter.Int32BitsToSingle(rawPhases[offset+3].Value)
                 : rawPhases[offset+3].Value;
-            if (!float.IsFinite(coordinate) || rawPhases[offset+1].Value<0 || rawPhases[offset+1].Value>=monsters.Count) throw new InvalidDataException("祭坛阶段浮点数或怪物索引无效");
+            if (!float.IsFinite(factor) || rawPhases[offset+1].Value<0 || rawPhases[offset+1].Value>=monsters.Count) throw new InvalidDataException("祭坛阶段浮点数或怪物索引无效");
             byte hell = 0;
             if (ultimate)
             {
@@ -74,7 +74,7 @@ public static class MapAltarWaves
                 if (difficulty == null || difficulty.Length!=1 || difficulty[0] is < 'A' or > 'E') throw new InvalidDataException("极限祭坛难度标签必须为A至E");
                 hell = (byte)(difficulty[0]-'A'+1);
             }
-            phases.Add(new PvfAltarPhase(rawPhases[offset].Value,rawPhases[offset+1].Value,rawPhases[offset+2].Value,coordinate,rawPhases[offset+4].Value,rawPhases[offset+5].Value,hell));
+            phases.Add(new PvfAltarPhase(rawPhases[offset].Value,rawPhases[offset+1].Value,rawPhases[offset+2].Value,factor,rawPhases[offset+4].Value,rawPhases[offset+5].Value,hell));
         }
         return new PvfMapAltarWaves(ultimate,monsters.MoveToImmutable(),phases.MoveToImmutable());
     }

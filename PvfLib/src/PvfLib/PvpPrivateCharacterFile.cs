@@ -48,9 +48,9 @@ public static class PvpPrivateCharacterFile
                     if (at + 2 >= tokens.Count || tokens[at].Type != PvfTokenType.String ||
                         tokens[at + 1].Type != PvfTokenType.Integer || tokens[at + 1].Value <= 0 || tokens[at + 2].Type != PvfTokenType.Integer)
                         throw new InvalidDataException("决斗创建装备必须为部位、模板、原始标记三元组");
-                    var id = resolve(tokens[at].Value);
-                    if (id.Length < 3 || id[0] != '[' || id[^1] != ']') throw new InvalidDataException("决斗创建装备部位格式非法");
-                    equipment.Add(new PvpPrivateEquipmentDeclaration(id, tokens[at + 1].Value, tokens[at + 2].Value));
+                    var slot = resolve(tokens[at].Value);
+                    if (slot.Length < 3 || slot[0] != '[' || slot[^1] != ']') throw new InvalidDataException("决斗创建装备部位格式非法");
+                    equipment.Add(new PvpPrivateEquipmentDeclaration(slot, tokens[at + 1].Value, tokens[at + 2].Value));
                 }
                 if (at >= tokens.Count || resolve(tokens[at].Value) != "[/pvp private create equipment list]" || equipment.Count == 0)
                     throw new InvalidDataException("决斗创建装备列表缺失闭合或为空");
