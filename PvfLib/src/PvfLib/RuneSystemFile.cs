@@ -22,4 +22,3 @@ public sealed record RuneSystemFile(ImmutableArray<ImmutableArray<int>> Compound
         return new(Matrix("compound info", document), Matrix("random choose info", document), TalismanItemFields.Integer(document, "talisman refine material index"), TalismanItemFields.Integers(document, "talisman refine material count"));
     }
 }
-
