@@ -88,6 +88,7 @@ internal sealed class ServerProcess : IAsyncDisposable
     {
         try { if (process?.HasExited == false) process.Kill(); }
         catch (InvalidOperationException) { }
+        catch (System.ComponentModel.Win32Exception) { }
     }
 
     private static string Quote(string argument) =>
