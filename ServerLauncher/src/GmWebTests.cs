@@ -308,7 +308,7 @@ internal static class GmWebTests
             Encoding.UTF8, "application/json");
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -37,7 +37,7 @@ public sealed class LauncherTests : IDisposable
     {
         Directory.CreateDirectory(Path.Combine(root, "Data", "Pvf"));
         File.WriteAllText(Path.Combine(root, "Data", "Pvf", "Script.pvf"), "pvf");
-        var options = new LaunchSettings("127.0.0.1", FreePort(), FreePort(), "Data/Pvf/Script.pvf", "Save") { GmEnabled = true, GmPort = FreePort(), GmWebPort = FreePort() };
+        var options = new LaunchSettings("127.0.0.1", GmWebTests.FreePort(), GmWebTests.FreePort(), "Data/Pvf/Script.pvf", "Save") { GmEnabled = true, GmPort = GmWebTests.FreePort(), GmWebPort = GmWebTests.FreePort() };
         var server = new ServerProcess(root, logs.Add);
         try
         {
@@ -61,7 +61,7 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public async Task ServerProcessFailsOnMissingPvfCancelAndInvalidSettings()
     {
-        var missing = new LaunchSettings("127.0.0.1", FreePort(), FreePort(), "none.pvf", "Data");
+        var missing = new LaunchSettings("127.0.0.1", GmWebTests.FreePort(), GmWebTests.FreePort(), "none.pvf", "Data");
         var server = new ServerProcess(root, logs.Add);
         var error = await Assert.ThrowsAsync<IOException>(() => server.StartAsync(missing, CancellationToken.None));
         Assert.Contains("none.pvf", error.Message);
@@ -89,7 +89,7 @@ public sealed class LauncherTests : IDisposable
     {
         var gm = new TcpListener(IPAddress.Loopback, 0);
         gm.Start();
-        var web = new GmWebHost(((IPEndPoint)gm.LocalEndpoint).Port, FreePort(), logs.Add);
+        var web = new GmWebHost(((IPEndPoint)gm.LocalEndpoint).Port, GmWebTests.FreePort(), logs.Add);
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(9) };
         var clock = Stopwatch.StartNew();
         using (var response = await http.PostAsync(web.Url + "/api/command", new StringContent("{\"line\":\"list\"}")))
@@ -103,14 +103,5 @@ public sealed class LauncherTests : IDisposable
         (await http.GetAsync(web.Url + "/api/meta")).Dispose();
         var closing = web.DisposeAsync().AsTask();
         Assert.Same(closing, await Task.WhenAny(closing, Task.Delay(3000)));
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
